@@ -17,6 +17,8 @@ namespace common.spapi
     {
         public string MarketplaceId { get; set; } = "A1VC38T7YXB528";
         public string AWSRegion { get; set; } = "us-west-2";
+        public string LWAEndpoint { get; set; } = "https://api.amazon.com";
+        public string SPAPIEndpoint { get; set; } = "https://sellingpartnerapi-fe.amazon.com";
         public string client_id { get; protected set; } = "";
         public string client_secret { get; protected set; } = "";
         public string AccessKey { get; protected set; } = "";
@@ -47,7 +49,7 @@ namespace common.spapi
             string sResponse = "";
             List<Parameter> lstHeaders = new List<Parameter> { };
 
-            var options = new RestClientOptions("https://api.amazon.com");
+            var options = new RestClientOptions(LWAEndpoint);
             var client = new RestClient(options);
 
             var request = new RestRequest("/auth/o2/token", Method.Post);
@@ -1027,7 +1029,7 @@ namespace common.spapi
             (bool, int, string, List<Parameter>) access = await getAccessToken();
             if (access.Item1)
             {
-                var options = new RestClientOptions("https://sellingpartnerapi-fe.amazon.com");
+                var options = new RestClientOptions(SPAPIEndpoint);
                 var client = new RestClient(options);
 
                 var request = new RestRequest(_path, _method);
