@@ -48,8 +48,6 @@ namespace Tests
             start.Environment["SPAPI_SECRET_KEY"] = SecretKey;
             start.Environment["SPAPI_REFRESH_TOKEN"] = RefreshToken;
             process = Process.Start(start)!;
-            process.OutputDataReceived += (sender, e) => { };
-            process.ErrorDataReceived += (sender, e) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
 

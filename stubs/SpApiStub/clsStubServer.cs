@@ -147,12 +147,12 @@ namespace SpApiStub
                 Match uri = Regex.Match(request?["uri"]?.ToString() ?? "", "^/products/pricing/v0/items/([^/]+)/offers$");
                 string condition = request?["ItemCondition"]?.ToString() ?? "";
                 string asin = uri.Groups[1].Value;
-                JsonObject? asinOffers = offers[asin]?.AsObject();
                 if (!uri.Success || String.IsNullOrWhiteSpace(condition))
                 {
                     responses.Add(Status(400, Errors("InvalidInput", "uri and ItemCondition are required")));
                     continue;
                 }
+                JsonObject? asinOffers = offers[asin]?.AsObject();
                 if (asinOffers == null)
                 {
                     responses.Add(Status(404, Errors("NotFound", $"No offers found for ASIN {asin}")));
