@@ -71,7 +71,7 @@ namespace common.spapi
 					{
 						if (access_token.ValueKind == JsonValueKind.String)
 						{
-							this.access_token = access_token.GetString(); ;
+							this.access_token = access_token.GetString();
 							bSuccess = true;
 						}
 					}
@@ -219,7 +219,6 @@ namespace common.spapi
                                             JsonElement weight = item_weight[0];
                                             if (weight.TryGetProperty("unit", out JsonElement weightUnit))
                                             {
-                                                weight = item_weight[0];
                                                 if (weight.TryGetProperty("value", out JsonElement weightValue))
                                                 {
                                                     switch (weightUnit.GetString().ToLower())
@@ -244,7 +243,6 @@ namespace common.spapi
                                             JsonElement weight = item_package_weight[0];
                                             if (weight.TryGetProperty("unit", out JsonElement weightUnit))
                                             {
-                                                weight = item_package_weight[0];
                                                 if (weight.TryGetProperty("value", out JsonElement weightValue))
                                                 {
                                                     switch (weightUnit.GetString().ToLower())
@@ -344,7 +342,6 @@ namespace common.spapi
                                                 }
                                             }
 
-                                            dimensions = item_package_dimensions[0];
                                             if (dimensions.TryGetProperty("width", out JsonElement dimensionsWidth) &&
                                             dimensionsWidth.TryGetProperty("unit", out JsonElement dimensionsWidthUnit) &&
                                             dimensionsWidth.TryGetProperty("value", out JsonElement dimensionsWidthValue))
@@ -363,7 +360,6 @@ namespace common.spapi
                                                 }
                                             }
 
-                                            dimensions = item_package_dimensions[0];
                                             if (dimensions.TryGetProperty("height", out JsonElement dimensionsHeight) &&
                                             dimensionsHeight.TryGetProperty("unit", out JsonElement dimensionsHeightUnit) &&
                                             dimensionsHeight.TryGetProperty("value", out JsonElement dimensionsHeightValue))
@@ -713,7 +709,6 @@ namespace common.spapi
                                             catalogItem.adultProduct = adultProduct.GetBoolean();
                                         }
 
-                                        summary = summaries[0];
                                         if (summary.TryGetProperty("releaseDate", out JsonElement releaseDate))
                                         {
                                             catalogItem.releaseDate = releaseDate.GetDateTime();
@@ -721,7 +716,6 @@ namespace common.spapi
 
                                         if (String.IsNullOrWhiteSpace(catalogItem.item_name))
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("itemName", out JsonElement itemName))
                                             {
                                                 catalogItem.item_name = itemName.GetString();
@@ -729,7 +723,6 @@ namespace common.spapi
                                         }
                                         if (String.IsNullOrWhiteSpace(catalogItem.brand))
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("brand", out JsonElement brand))
                                             {
                                                 catalogItem.brand = brand.GetString();
@@ -737,7 +730,6 @@ namespace common.spapi
                                         }
                                         if (String.IsNullOrWhiteSpace(catalogItem.part_number))
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("partNumber", out JsonElement partNumber))
                                             {
                                                 catalogItem.part_number = partNumber.GetString();
@@ -745,7 +737,6 @@ namespace common.spapi
                                         }
                                         if (String.IsNullOrWhiteSpace(catalogItem.model_number))
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("modelNumber", out JsonElement modelNumber))
                                             {
                                                 catalogItem.model_number = modelNumber.GetString();
@@ -753,7 +744,6 @@ namespace common.spapi
                                         }
                                         if (String.IsNullOrWhiteSpace(catalogItem.manufacturer))
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("manufacturer", out JsonElement manufacturer))
                                             {
                                                 catalogItem.manufacturer = manufacturer.GetString();
@@ -761,7 +751,6 @@ namespace common.spapi
                                         }
                                         if (String.IsNullOrWhiteSpace(catalogItem.color))
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("color", out JsonElement color))
                                             {
                                                 catalogItem.color = color.GetString();
@@ -769,7 +758,6 @@ namespace common.spapi
                                         }
                                         if (String.IsNullOrWhiteSpace(catalogItem.size))
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("size", out JsonElement size))
                                             {
                                                 catalogItem.size = size.GetString();
@@ -777,7 +765,6 @@ namespace common.spapi
                                         }
                                         if (String.IsNullOrWhiteSpace(catalogItem.style))
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("style", out JsonElement style))
                                             {
                                                 catalogItem.style = style.GetString();
@@ -785,7 +772,6 @@ namespace common.spapi
                                         }
                                         if (catalogItem.item_package_quantity == 0)
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("packageQuantity", out JsonElement packageQuantity))
                                             {
                                                 catalogItem.item_package_quantity = packageQuantity.GetInt32();
@@ -794,7 +780,6 @@ namespace common.spapi
 
                                         if (catalogItem.browseClassification.Count == 0)
                                         {
-                                            summary = summaries[0];
                                             if (summary.TryGetProperty("browseClassification", out JsonElement browseClassification) &&
                                             browseClassification.TryGetProperty("displayName", out JsonElement displayName))
                                             {
