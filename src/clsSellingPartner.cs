@@ -894,14 +894,14 @@ namespace common.spapi
                                         {
                                             AmazonItemOffer _offer = new AmazonItemOffer(SellerId.GetString());
                                             if (offer.TryGetProperty("ListingPrice", out JsonElement ListingPrice) &&
-                                            ListingPrice.TryGetProperty("Amount", out JsonElement amount1))
+                                            ListingPrice.TryGetProperty("Amount", out JsonElement listingAmount))
                                             {
-                                                _offer.ListingPrice = amount1.GetDecimal();
+                                                _offer.ListingPrice = listingAmount.GetDecimal();
                                             }
                                             if (offer.TryGetProperty("Shipping", out JsonElement Shipping) &&
-                                            Shipping.TryGetProperty("Amount", out JsonElement amount2))
+                                            Shipping.TryGetProperty("Amount", out JsonElement shippingAmount))
                                             {
-                                                _offer.Shipping = amount2.GetDecimal();
+                                                _offer.Shipping = shippingAmount.GetDecimal();
                                             }
                                             if (offer.TryGetProperty("Points", out JsonElement Points) &&
                                             Points.TryGetProperty("PointsNumber", out JsonElement PointsNumber))
