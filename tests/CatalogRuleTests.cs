@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The parser's rules (PLAN.md), read off the one catalog look-up that J3 makes
+    // The catalog parser's rules, read off the one shared catalog look-up by ASIN
     [Collection("stub")]
     public class CatalogRuleTests
     {

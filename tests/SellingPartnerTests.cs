@@ -10,19 +10,19 @@ using Xunit;
 
 namespace Tests
 {
-    // One test a job (J1-J8 of PLAN.md), through clsSellingPartner against the stand-in server
+    // Each public call of clsSellingPartner and the offer and image helpers, against the stand-in server
     [Collection("stub")]
-    public class JobTests
+    public class SellingPartnerTests
     {
         private readonly StubServer stub;
 
-        public JobTests(StubServer _stub)
+        public SellingPartnerTests(StubServer _stub)
         {
             stub = _stub;
         }
 
         [Fact]
-        public async Task J1_Check_PassesWithTheRightCredentialsAndGivesTheStatusOfAWrongOne()
+        public async Task Check_PassesWithTheRightCredentialsAndGivesTheStatusOfAWrongOne()
         {
             Assert.Equal((true, 200), await stub.Create().Check());
             Assert.Equal((false, 400), await stub.Create(refreshToken: "Atzr|wrong").Check());
@@ -30,7 +30,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task J2_SearchFromKeyword_ReadsEveryPage()
+        public async Task SearchFromKeyword_ReadsEveryPage()
         {
             (bool, int, List<AmazonCatalogItem>) result = await stub.Create().SearchFromKeyword("timer", 1);
 
@@ -40,7 +40,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task J3_GetCatalogItemFromASIN_ParsesEachRequestedItem()
+        public async Task GetCatalogItemFromASIN_ParsesEachRequestedItem()
         {
             (bool, int, List<AmazonCatalogItem>) result = await stub.Catalog;
 
@@ -53,7 +53,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task J4_GetCatalogItemFromJAN_FindsTheItemOfEachCode()
+        public async Task GetCatalogItemFromJAN_FindsTheItemOfEachCode()
         {
             (bool, int, List<AmazonCatalogItem>) result = await stub.Create().GetCatalogItemFromJAN(new List<string> { "4512345678901", "4900000000005" });
 
@@ -62,7 +62,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task J5_GetItemOfferFromASIN_CountsOnlyTheConditionAndLeavesOutAsinsWithoutOffers()
+        public async Task GetItemOfferFromASIN_CountsOnlyTheConditionAndLeavesOutAsinsWithoutOffers()
         {
             (bool, int, List<AmazonItemOffers>) result = await stub.Offers;
 
@@ -79,7 +79,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task J6_RawCalls_ReturnJsonAndHeadersAndWaitAsTheServerAsks()
+        public async Task RawCalls_ReturnJsonAndHeadersAndWaitAsTheServerAsks()
         {
             clsSellingPartner sp = stub.Create();
             Stopwatch watch = Stopwatch.StartNew();
@@ -107,7 +107,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task J7_GetDownloadUrl_GivesSquareRectangleAndOriginalUrls()
+        public async Task GetDownloadUrl_GivesSquareRectangleAndOriginalUrls()
         {
             AmazonImage main = (await stub.Catalog).Item3[0].images.Single(i => i.variant == "MAIN");
 
@@ -117,7 +117,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task J8_OfferHelpers_AddShippingCountDaysAndCopy()
+        public async Task OfferHelpers_AddShippingCountDaysAndCopy()
         {
             AmazonItemOffer merchant = (await stub.Offers).Item3[0].Offers.Single(o => o.SellerId == "A2MERCHANT01");
             AmazonItemOffer copy = merchant.Clone();
